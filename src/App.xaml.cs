@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace DriverUpdater;
+
+public partial class App : Application
+{
+}
