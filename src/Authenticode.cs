@@ -82,11 +82,12 @@ static class Authenticode
     }
 
     /// <summary>
-    /// Null from a rejected or unsigned file compares false, so only a verified, matching signer
-    /// returns true.
+    /// True only for a verified signer whose name starts with the company name, ignoring case, as
+    /// "Advanced Micro Devices, Inc." does "Advanced Micro Devices"; a rejected or unsigned file
+    /// gives null, which compares false.
     /// </summary>
     public static bool IsSignedBy(string path, string company) =>
-        VerifiedSignerName(path)?.Equals(company, StringComparison.OrdinalIgnoreCase) == true;
+        VerifiedSignerName(path)?.StartsWith(company, StringComparison.OrdinalIgnoreCase) == true;
 
     /// <summary>
     /// The signer's certificate name when WinVerifyTrust accepts the file, with revocation
