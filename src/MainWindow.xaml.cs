@@ -93,7 +93,8 @@ internal partial class MainWindow : Window
         var folder = await Task.Run(() => package.UnpackAsync(status => row.Status = status));
         try
         {
-            var inf = InfFiles.Load(folder).FindFor(row.TargetDevice!)
+            // Reading every inf file of the package is file work, so it stays off the UI thread too.
+            var inf = await Task.Run(() => InfFiles.Load(folder).FindFor(row.TargetDevice!))
                 ?? throw new InvalidOperationException("The package has no driver for " + row.Device);
             row.Status = "Creating a restore point";
             var restoreError = await Task.Run(() => RestorePoint.Create("Driver update: " + row.Device));
