@@ -21,9 +21,9 @@ record DriverInf(string Path, string HardwareId, Version Version, DateTime? Date
         string? matched = device.DriverKeyValue("MatchingDeviceId");
         int won = matched is null ? -1
             : ids.FindIndex(id => id.Equals(matched, StringComparison.OrdinalIgnoreCase));
-        // A lower index means a more specific id, so the entry wins only when its id ranks before
-        // the one currently matched.
-        if (won >= 0 && its != won) return its < won;
+        // A lower index means a more specific id, so the entry wins only when the device lists its
+        // id and that id ranks before the one currently matched.
+        if (won >= 0 && its != won) return its >= 0 && its < won;
 
         if (Date is { } available && device.DriverDate is { } current && available != current)
             return available > current;

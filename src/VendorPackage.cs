@@ -106,7 +106,8 @@ internal sealed class VendorPackage
 
 	private async Task DownloadAsync(string path, Action<string> status)
 	{
-		// A download that fails partway through is retried a few times.
+		// A download that fails partway through is retried a few times; a connection lost while
+		// the body is read surfaces as an IOException rather than an HttpRequestException.
 		for (var attempt = 1; ; attempt++)
 		{
 			try
@@ -114,7 +115,7 @@ internal sealed class VendorPackage
 				await DownloadOnceAsync(path, status);
 				return;
 			}
-			catch (HttpRequestException) when (attempt < 3)
+			catch (Exception e) when (e is HttpRequestException or IOException && attempt < 3)
 			{
 				await Task.Delay(attempt * 2000);
 			}
