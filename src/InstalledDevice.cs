@@ -46,9 +46,9 @@ internal record InstalledDevice(
             @"SYSTEM\CurrentControlSet\Enum\" + DeviceId);
         // The Driver value names the device's subkey under the Class key; without it there is no
         // driver key to read.
-        if (key?.GetValue("Driver") is not string street) return null;
+        if (key?.GetValue("Driver") is not string driverKey) return null;
         using var driver = Registry.LocalMachine.OpenSubKey(
-            @"SYSTEM\CurrentControlSet\Control\Class\" + street);
+            @"SYSTEM\CurrentControlSet\Control\Class\" + driverKey);
         // Null when the key or value is missing or the value is not a string.
         return driver?.GetValue(name) as string;
     }
