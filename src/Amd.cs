@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.IO;
 using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text;
 using System.Text.Json;
 using System.Xml.Linq;
 

@@ -81,8 +81,8 @@ internal sealed partial class InfFiles
         // An unreadable date still yields the driver, just with no date.
         return new(path, id, version,
             DateTime.TryParseExact(match.Groups["date"].Value, "MM/dd/yyyy",
-                                   System.Globalization.CultureInfo.InvariantCulture,
-                                   System.Globalization.DateTimeStyles.None, out var date)
+                                   CultureInfo.InvariantCulture,
+                                   DateTimeStyles.None, out var date)
                 ? date : null);
     }
 
@@ -94,9 +94,9 @@ internal sealed partial class InfFiles
         return stream.ReadToEnd();
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex(
+    [GeneratedRegex(
         @"^\s*DriverVer\s*=\s*(?<date>[\d/]+)\s*,\s*(?<version>[\d.]+)",
-        System.Text.RegularExpressions.RegexOptions.IgnoreCase
-            | System.Text.RegularExpressions.RegexOptions.Multiline)]
-    private static partial System.Text.RegularExpressions.Regex DriverVerLine();
+        RegexOptions.IgnoreCase
+            | RegexOptions.Multiline)]
+    private static partial Regex DriverVerLine();
 }

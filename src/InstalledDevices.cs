@@ -4,10 +4,10 @@ static class InstalledDevices
 {
     public static List<InstalledDevice> Read()
     {
-        dynamic? locator = Com.Create("WbemScripting.SWbemLocator");
-        dynamic? service = locator.ConnectServer(".", @"root\cimv2");
+        dynamic locator = Com.Create("WbemScripting.SWbemLocator");
+        dynamic service = locator.ConnectServer(".", @"root\cimv2");
         var hardwareIdentifiers = new Dictionary<string, (string[] HardwareIds, string[] CompatibleIds)>(StringComparer.OrdinalIgnoreCase);
-        foreach (dynamic? device in service.ExecQuery("SELECT DeviceID, HardwareID, CompatibleID FROM Win32_PnPEntity"))
+        foreach (dynamic device in service.ExecQuery("SELECT DeviceID, HardwareID, CompatibleID FROM Win32_PnPEntity"))
         {
             // Win32_PnPEntity is read first so each signed driver can be joined to its device's
             // identifiers by DeviceID, ignoring case; a repeated DeviceID keeps the last entry.
@@ -16,7 +16,7 @@ static class InstalledDevices
         }
 
         var devices = new List<InstalledDevice>();
-        foreach (dynamic? signedDriver in service.ExecQuery("SELECT DeviceID, DeviceName, DeviceClass, DriverProviderName, DriverVersion, DriverDate FROM Win32_PnPSignedDriver"))
+        foreach (dynamic signedDriver in service.ExecQuery("SELECT DeviceID, DeviceName, DeviceClass, DriverProviderName, DriverVersion, DriverDate FROM Win32_PnPSignedDriver"))
         {
             // Rows without a DeviceID or a DriverVersion are skipped.
             if (Property(signedDriver, "DeviceID") is not string deviceId ||
@@ -56,5 +56,5 @@ static class InstalledDevices
     /// </summary>
     static DateTime? ParseWmiDate(string? value)
         => value is not null && value.Length >= 8 && DateTime.TryParseExact(value[..8], "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date)
-            ? date : default(DateTime?);
+            ? date : null;
 }

@@ -15,7 +15,7 @@ internal static class RestorePoint
 	{
 		// WMI's SystemRestore class is reached through late-bound COM, so every member name below
 		// is checked only at run time.
-		dynamic locator = Com.Create("WbemScripting.SWbemLocator")!;
+		dynamic locator = Com.Create("WbemScripting.SWbemLocator");
 		int error = locator.ConnectServer(".", @"root\default").Get("SystemRestore").CreateRestorePoint(description, DeviceDriverInstall, BeginSystemChange);
 		// A nonzero result is a Win32 error code, turned into its system message.
 		return error == 0 ? null : new Win32Exception(error).Message;

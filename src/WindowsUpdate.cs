@@ -21,7 +21,7 @@ internal static partial class WindowsUpdate
 
     public static List<DriverUpdate> Search(IReadOnlyList<InstalledDevice> installed)
     {
-        dynamic session = Com.Create("Microsoft.Update.Session")!;
+        dynamic session = Com.Create("Microsoft.Update.Session");
         dynamic searcher = session.CreateUpdateSearcher();
         searcher.ServerSelection = ServerSelectionWindowsUpdate;
 
@@ -63,7 +63,7 @@ internal static partial class WindowsUpdate
     /// </summary>
     public static void Download(object update)
     {
-        dynamic session = Com.Create("Microsoft.Update.Session")!;
+        dynamic session = Com.Create("Microsoft.Update.Session");
         dynamic downloader = session.CreateUpdateDownloader();
         downloader.Updates = SingleUpdateCollection(update);
         ThrowIfFailed(downloader.Download());
@@ -78,7 +78,7 @@ internal static partial class WindowsUpdate
 
         // The installer object has to belong to an update session, so the
         // session is created here as well as in Download.
-        dynamic session = Com.Create("Microsoft.Update.Session")!;
+        dynamic session = Com.Create("Microsoft.Update.Session");
         dynamic installer = session.CreateUpdateInstaller();
         installer.Updates = SingleUpdateCollection(update);
         var result = installer.Install();
@@ -89,7 +89,7 @@ internal static partial class WindowsUpdate
 
     private static dynamic SingleUpdateCollection(object update)
     {
-        dynamic coll = Com.Create("Microsoft.Update.UpdateColl")!;
+        dynamic coll = Com.Create("Microsoft.Update.UpdateColl");
         coll.Add(update);
         return coll;
     }
